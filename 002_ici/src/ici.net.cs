@@ -1,0 +1,4 @@
+namespace ici
+{
+    public delegate void OnDeviceChangedDelegate(ici.ips.Device dev);
+}

@@ -1,0 +1,4 @@
+namespace ici.ips
+{
+	public enum PurgeState { Initializing, WaitingForHighFlow, Purging, WaitingForNormalFlow, PurgingComplete, NonEx }
+}
