@@ -102,7 +102,7 @@ namespace ici
       {
         SetupDistributeThread();
         
-        native.log_cbd cbdLogMessage = IciNode.LogMessage.IciLogCallback;
+        native.log_cbd cbdLogMessage = LogMessage.IciLogCallback;
         native.elog_cbd cbdElogMessage = ElogMessage.IciElogCallback;
         native.event_cbd cbd = IciEventCallback;
 
@@ -406,10 +406,10 @@ namespace ici
     }
     private void LogServerMessage(log_msg msg)
     {
-      if (msg.message is IciNode.LogMessage)
+      if (msg.message is LogMessage)
       {
         if (OnLogMessage != null)
-          OnLogMessage(msg.node, msg.message as IciNode.LogMessage);
+          OnLogMessage(msg.node, msg.message as LogMessage);
       }
       else if (msg.message is ElogMessage)
       {

@@ -37,7 +37,7 @@ namespace ici
 		/// Fixed 2000-byte buffer. data_len is set to the byte count the native side reports,
 		/// before decoding starts.
 		/// </summary>
-		private class rsp_buf
+		private partial class rsp_buf
 		{
 			public readonly byte[] data;
 			public           int   data_len;

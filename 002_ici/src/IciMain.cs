@@ -178,7 +178,7 @@ namespace ici
 			for (int argn = 0; argn < argc; ++ argn)
 			{
 				// Record argn starts at va_ptr plus argn times the marshalled record size.
-				IntPtr va_arg = (IntPtr)(va_ptr.ToInt32 ()+argn*Marshal.SizeOf (typeof(va_list)));
+				IntPtr va_arg = (IntPtr)(va_ptr.ToInt64 ()+argn*Marshal.SizeOf (typeof(va_list)));
 				va_list in_arg = (va_list)Marshal.PtrToStructure (va_arg, typeof(va_list));
 				switch (in_arg.tag)
 				{

@@ -641,7 +641,7 @@ namespace ici.ips
 			return util_ips.ReadSignal(ipsHostNode, ipsHostName, index);
 		}
 
-		internal void WriteSignal(uint index, object value, DateTime? trig)
+		internal void WriteSignal(uint index, object value, DateTime? trig = null)
 		{
 			bool result = util_ips.WriteSignal(ipsHostNode, ipsHostName, index, IpsUnit.Convert(value), trig);
 			if (!result)

@@ -109,7 +109,7 @@ namespace ici.ips {
         {
             // Start-off with an array element count.
             try {
-                int elecnt = (int)ptr;
+                long elecnt = (long)ptr;
                 int element_size = Marshal.SizeOf(typeof(signal_data));
                 // Lock the list and add spooled content from dispatch.
                 lock (_changes) {
@@ -277,7 +277,7 @@ namespace ici.ips {
             // int ici_signal_subscribe(const char *server, unsigned short device, unsigned int signal, unsigned char subscribe)
             IntPtr pres = native.ici_signal_subscribe(server, device, signal, subscribe);
             util.LogIciRes(pres);
-            return (int)pres == 0;
+            return pres == IntPtr.Zero;
         }
         #endregion
     } // util_ips class
