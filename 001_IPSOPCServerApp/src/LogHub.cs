@@ -21,6 +21,7 @@ namespace IPSOPCServerApp
             msgt.severity = sev;
             msgt.source = source;
             msgt.message = message;
+            Log.Show(msgt);
         }
                                 
         static LogHub _loghub;

@@ -262,7 +262,7 @@ namespace ici.ips
 
 		public Calibration[] Calibrations
 		{
-			get { return null; }
+			get { return Calibration.GetCalibrations(this); }
 		}
 
 		public XYCurve[] Curves
