@@ -96,7 +96,7 @@ namespace Tests
         {
             using (var c = new Ips1())
             {
-                Assert.Equal(new[] { "eth0:127.0.0.11", "eth0:127.0.0.12" }, Client.Who().Select(n => n.AddressPath));
+                Assert.Equal(new[] { "eth0:127.0.0.11", "eth0:127.0.0.12", "eth1:127.0.0.13" }, Client.Who().Select(n => n.AddressPath));
                 Assert.Equal(new[] { "127.0.0.21" }, c.Node.Who().Select(n => n.Address));
 
                 IciPort can = c.Node.AttachedPorts.Single();
