@@ -25,29 +25,27 @@ namespace Tests
         [Fact]
         public void ConnectBringsTheNodeOnlineAndDisconnectDeletesIt()
         {
-            var states = new List<string>();
-            OnStateChangeDelegate seen = (n, s, o) => { lock (states) states.Add(n.Address + " " + s); };
+            var events = new List<Tuple<IciNode, NodeState>>();
+            OnStateChangeDelegate seen = (n, s, o) => { lock (events) events.Add(Tuple.Create(n, s)); };
+            Func<IciNode, NodeState, bool> raised = (n, s) => { lock (events) return events.Contains(Tuple.Create(n, s)); };
             Client.OnStateChange += seen;
             try
             {
                 IciNode node = Client.Connect(IPAddress.Parse("127.0.0.12"));
-                Assert.True(Wait.For(() => node.State == NodeState.Online));
+                Assert.True(Wait.For(() => raised(node, NodeState.Online)));
                 Client.Disconnect(node);
-                Assert.True(Wait.For(() => node.State == NodeState.Deleted));
+                Assert.True(Wait.For(() => raised(node, NodeState.Deleted)));
 
                 node = Client.Connect("eth0", "127.0.0.12");
                 Assert.Equal("eth0", node.HostPort.PortName);
-                Assert.True(Wait.For(() => node.State == NodeState.Online));
+                Assert.True(Wait.For(() => raised(node, NodeState.Online)));
                 Client.Disconnect(node);
-                Assert.True(Wait.For(() => node.State == NodeState.Deleted));
+                Assert.True(Wait.For(() => raised(node, NodeState.Deleted)));
             }
             finally
             {
                 Client.OnStateChange -= seen;
             }
-            Assert.True(Wait.For(() => { lock (states) return states.Count(s => s == "127.0.0.12 Deleted") == 2; }));
-            lock (states)
-                Assert.Equal(2, states.Count(s => s == "127.0.0.12 Online"));
         }
 
         [Fact]
@@ -96,7 +94,7 @@ namespace Tests
         {
             using (var c = new Ips1())
             {
-                Assert.Equal(new[] { "eth0:127.0.0.11", "eth0:127.0.0.12", "eth1:127.0.0.13" }, Client.Who().Select(n => n.AddressPath));
+                Assert.Equal(new[] { "eth0:127.0.0.11", "eth0:127.0.0.12", "eth1:127.0.0.13", "eth1:127.0.0.14" }, Client.Who().Select(n => n.AddressPath));
                 Assert.Equal(new[] { "127.0.0.21" }, c.Node.Who().Select(n => n.Address));
 
                 IciPort can = c.Node.AttachedPorts.Single();

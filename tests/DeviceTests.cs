@@ -20,10 +20,10 @@ namespace Tests
             IciClientNode.Instance.OnDeviceCreate += onCreate;
             try
             {
-                var ips3 = new IPS(IPAddress.Parse("127.0.0.13"));
-                Assert.True(Wait.For(() => { lock (created) return created.Contains("Spray"); }));
-                Assert.Equal("Spray", ips3.Devices.Single().Name);
-                ips3.Dispose();
+                var ips4 = new IPS(IPAddress.Parse("127.0.0.14"));
+                Assert.True(Wait.For(() => { lock (created) return created.Contains("Nozzle"); }));
+                Assert.Equal("Nozzle", ips4.Devices.Single().Name);
+                ips4.Dispose();
                 using (var c = new Ips1())
                 {
                     Assert.Equal("Pump1", c.Ips.GetDevice("PUMP1").Name);

@@ -294,13 +294,18 @@ static int store_signal(const unsigned char *path, const char *dev, unsigned sig
 /* ---------------------------------------------------------------- notifications */
 static void run_actions(int first, char vals[][256], int nvals);
 
+/* The client decodes every multicast from one shared buffer, so they go out one at a time. */
+static pthread_mutex_t mcast_lk = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
+
 static void send_mcast(const unsigned char *path, int code, char **tok, int ntok)
 {
+	pthread_mutex_lock(&mcast_lk);
 	for (int k = 0; k < NM; k++)
 		if (M[k].code == code) {
 			int size = write_values(M[k].fmt, tok, ntok, M[k].buf, M[k].size);
 			M[k].cb(path, size, M[k].cookie);
 		}
+	pthread_mutex_unlock(&mcast_lk);
 }
 
 static void run_action(line_t *a, char vals[][256], int nvals)
