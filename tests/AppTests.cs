@@ -265,7 +265,8 @@ namespace Tests
             Log.Msg(Log.Severity.Warning, "test", "first message");
             Log.Msg(Log.Severity.Error, "test", "second message");
             Assert.True(w.Logged("second message"));
-            Assert.Equal("second message first message", w.Ui(() => w.Log.Items[0].SubItems[1].Text + " " + w.Log.Items[1].SubItems[1].Text));
+            Assert.Equal(new[] { "second message", "first message" },
+                w.Ui(() => w.Log.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).Where(m => m.EndsWith(" message")).ToArray()));
             Assert.False(w.Logged("hidden debug message"));
             Assert.Equal("IPSOPCServerApp", OPCServerApp.GetFriendlyNodePath(IciClientNode.Instance));
 

@@ -52,10 +52,18 @@ namespace Tests
         public void IpsComesOnlineAndIsDeletedWhenDisposed()
         {
             var states = new List<NodeState>();
-            var ips = new IPS(IPAddress.Parse("127.0.0.12"));
+            var ips = new IPS(IPAddress.Parse("127.0.0.13"));
+            Assert.True(Wait.For(() => ips.MainNode.State == NodeState.Online));
             ips.OnStateChange += (n, s, o) => { lock (states) states.Add(s); };
-            Assert.True(Wait.For(() => { lock (states) return states.Contains(NodeState.Online); }));
-            ips.Dispose();
+            try
+            {
+                usercmd.execute(ips.MainNode, "reboot");
+                Assert.True(Wait.For(() => { lock (states) return states.Contains(NodeState.Offline) && states.Last() == NodeState.Online; }));
+            }
+            finally
+            {
+                ips.Dispose();
+            }
             Assert.True(Wait.For(() => ips.MainNode.State == NodeState.Deleted));
         }
 
