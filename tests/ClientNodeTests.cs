@@ -126,14 +126,12 @@ namespace Tests
             try
             {
                 var ipsLogs = new List<string>();
-                var ips = new IPS(IPAddress.Parse("127.0.0.12"));
-                ips.OnLogMessage += (n, m) => { lock (ipsLogs) ipsLogs.Add(m.Message); };
-                ips.Dispose();
                 using (var c = new Ips1())
                 {
+                    c.Ips.OnLogMessage += (n, m) => { lock (ipsLogs) ipsLogs.Add(m.Severity + " " + m.Message); };
                     c.Ips.OnElogMessage += (n, m) => { lock (ipsLogs) ipsLogs.Add(m.ToString()); };
                     usercmd.execute(c.Node, "alarm");
-                    Assert.True(Wait.For(() => { lock (ipsLogs) return ipsLogs.Contains("[unit:18], [code:3207], [Pump1/Flow]"); }));
+                    Assert.True(Wait.For(() => { lock (ipsLogs) return ipsLogs.Contains("[unit:18], [code:3207], [Pump1/Flow]") && ipsLogs.Contains("Error Flow alarm"); }));
                 }
                 Assert.True(Wait.For(() => { lock (logs) return logs.Contains("127.0.0.11 Notice PaintApp Controller started"); }));
                 Assert.True(Wait.For(() => { lock (elogs) return elogs.Contains("127.0.0.11 Notice [unit:5], [code:100], [7], [1.5], [boot]"); }));

@@ -137,6 +137,7 @@ namespace Tests
                 {
                     Assert.True(Wait.For(() => BootWatch.GetState(ips2.MainNode) != null && BootWatch.GetState(ips2.MainNode).curfile_waiting4 == "io-board"));
                     Assert.False(ips2.MainNode.IsConfigLoaded);
+                    Assert.Empty(ips2.Calibrators);
                     Assert.True(Wait.For(() => ips2.GetDevice("Pump1") != null));
                     Assert.False(BootWatch.WaitForConfigComplete(ips2.GetDevice("Pump1"), 200));
                     Assert.Null(Filter.GetFilters(ips2.MainNode).FirstOrDefault(f => f.Signal != null && f.Signal.Owner.HostNode == ips2.MainNode));

@@ -232,7 +232,7 @@ namespace ici
     }
     private void StateChanged(IciNode node, NodeState newState, NodeState oldState)
     {
-      ThreadPool.QueueUserWorkItem(_ =>
+      OrderedThreadPool.QueueUserWorkItem(() =>
       {
         if (node != this)
         {
