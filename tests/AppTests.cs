@@ -132,8 +132,8 @@ namespace Tests
         {
             Assert.True(w.Ui(() => w.Form.Visible));
             Assert.Equal(new[] { "No controllers configured.", "Vendor - " + Application.CompanyName }, w.StartLog.Where(m => m.StartsWith("Vendor") || m.EndsWith("configured.")));
-            string log = Path.Combine(MainWindow.DataPath, "IPS OPC Server App.log");
-            Assert.True(Wait.For(() => File.ReadAllText(log).Contains("Application: IPS OPC Server: - No controllers configured.")));
+            Assert.True(Wait.For(() => Directory.GetFiles(MainWindow.DataPath, "IPS OPC Server App*.log")
+                .Any(log => File.ReadAllText(log).Contains("Application: IPS OPC Server: - No controllers configured."))));
         }
 
         [Fact]
@@ -233,6 +233,13 @@ namespace Tests
             Assert.True(OPCServerApp.LoadControllersFromConfigFile());
             Assert.True(w.Logged("Controller settings loaded."));
             Assert.True(w.Pump(() => w.Controllers.Items.Cast<ListViewItem>().Any(i => i.Text == "Line3")));
+
+            ici.ips.IPS lost = OPCServerApp.FindIPS("Line3");
+            lost.Dispose();
+            Assert.True(Wait.For(() => lost.MainNode.State == NodeState.Deleted));
+            OPCServerApp.RefreshConnections();
+            Assert.True(w.Pump(() => w.Controllers.Items.Cast<ListViewItem>().Any(i => i.Text == "Line3" && i.SubItems[4].Text == "Online")));
+            OPCServerApp.RemoveConnection(lost, "Line3", false);
             Remove("Line3");
         }
 
@@ -276,6 +283,20 @@ namespace Tests
         }
 
         [Fact]
+        public void TheLogFileIsCopiedAsideAndRestartedPast3MB()
+        {
+            string big = new string('x', 100000);
+            for (int i = 0; i < 30; i++)
+                Log.Msg(Log.Severity.Notice, "test", big);
+            Log.Msg(Log.Severity.Notice, "test", "after the limit");
+            Assert.True(Wait.For(() => Directory.GetFiles(MainWindow.DataPath, "IPS OPC Server App-*.log").Length == 1));
+            string log = Path.Combine(MainWindow.DataPath, "IPS OPC Server App.log");
+            Assert.True(Wait.For(() => { try { return File.ReadAllText(log).Contains("after the limit"); } catch (IOException) { return false; } }));
+            Assert.Contains("Log file was truncated as the file size was > 3 MB", File.ReadAllText(log));
+            Assert.True(new FileInfo(log).Length < 10000);
+        }
+
+        [Fact]
         public void LanguageAndPollTimeAreKeptInTheConfiguration()
         {
             OPCServerApp.Language = "de";
@@ -284,6 +305,9 @@ namespace Tests
             Assert.Equal("de", Thread.CurrentThread.CurrentUICulture.Name);
             OPCServerApp.Language = "fr";
             OPCServerApp.LoadSettingsFromConfigFile();
+            Assert.Equal("de", OPCServerApp.Language);
+            OPCServerApp.Language = "fr";
+            OPCServerApp.LoadLanguageFromConfigFile();
             Assert.Equal("de", OPCServerApp.Language);
 
             OPCServerApp.PollTime = "500";
