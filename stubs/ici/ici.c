@@ -292,7 +292,6 @@ static int store_signal(const unsigned char *path, const char *dev, unsigned sig
 }
 
 /* ---------------------------------------------------------------- notifications */
-static void run_actions(int first, char vals[][256], int nvals);
 
 /* The client decodes every multicast from one shared buffer, so they go out one at a time. */
 static pthread_mutex_t mcast_lk = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
