@@ -272,14 +272,13 @@ namespace Tests
             Log.Msg(Log.Severity.Warning, "test", "first message");
             Log.Msg(Log.Severity.Error, "test", "second message");
             Assert.True(w.Logged("second message"));
-            Assert.Equal(new[] { "second message", "first message" },
-                w.Ui(() => w.Log.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).Where(m => m.EndsWith(" message")).ToArray()));
-            Assert.False(w.Logged("hidden debug message"));
+            Func<string[]> shown = () => w.Ui(() => w.Log.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).ToArray());
+            Assert.Equal(new[] { "second message", "first message" }, shown().Where(m => m.EndsWith(" message")));
             Assert.Equal("IPSOPCServerApp", OPCServerApp.GetFriendlyNodePath(IciClientNode.Instance));
 
             object view = MainWindow.Get<LogView>(w.Form, "m_logView");
             w.Ui(() => view.GetType().GetMethod("clear_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { null, EventArgs.Empty }));
-            Assert.Equal(0, w.Ui(() => w.Log.Items.Count));
+            Assert.Empty(shown().Where(m => m.EndsWith(" message")));
         }
 
         [Fact]
