@@ -90,8 +90,7 @@ namespace ici
 			if (type.IsValueType)
 			{
 				object rsp = Activator.CreateInstance (type);
-				foreach (var field in type.GetFields ())
-					field.SetValue (rsp, get_rsp_val (field.FieldType, buf, ref pos));
+				append_response (buf, ref pos, ref rsp);
 				return rsp;
 			}
 			return fail (ref pos);

@@ -350,20 +350,20 @@ static void run_actions(int first, char vals[][256], int nvals)
 		run_action(&L[i], vals, nvals);
 }
 
-static void run_when_connect(const char *node)
+/* Runs the blocks "when connect <node>" or "when subscribe <code>". */
+static void run_when(const char *moment, const char *key)
 {
 	for (int i = 0; i < NL; i++)
-		if (is(i, "when", 3) && eq(L[i].t[1], "connect") && eq(L[i].t[2], node))
+		if (is(i, "when", 3) && eq(L[i].t[1], moment) && eq(L[i].t[2], key))
 			run_actions(i + 1, NULL, 0);
 }
 
 static void *subscribe_thread(void *arg)
 {
-	int code = (int)(intptr_t)arg;
+	char code[16];
+	snprintf(code, sizeof code, "%d", (int)(intptr_t)arg);
 	usleep(300000);
-	for (int i = 0; i < NL; i++)
-		if (is(i, "when", 3) && eq(L[i].t[1], "subscribe") && atoi(L[i].t[2]) == code)
-			run_actions(i + 1, NULL, 0);
+	run_when("subscribe", code);
 	return NULL;
 }
 
@@ -419,7 +419,7 @@ static unsigned char connect_node(const unsigned char *server, const char *port_
 	for (int i = 0; i < NL; i++)
 		if (is(i, "sub", 4) && eq(L[i].t[1], node))
 			connect_node(path, L[i].t[2], address_of(L[i].t[3]));
-	run_when_connect(node);
+	run_when("connect", node);
 	return path[plen(path) - 2];
 }
 
