@@ -276,6 +276,17 @@ namespace Tests
             Assert.Equal(new[] { "second message", "first message" }, shown().Where(m => m.EndsWith(" message")));
             Assert.Equal("IPSOPCServerApp", OPCServerApp.GetFriendlyNodePath(IciClientNode.Instance));
 
+            // Shown on the window's own thread too; past 5000 rows the oldest, at the bottom, go.
+            string[] rows = w.Ui(() =>
+            {
+                w.Log.Items.Clear();
+                w.Log.Items.AddRange(Enumerable.Range(0, 5001).Select(i => new ListViewItem(new[] { "", "old row message" })).ToArray());
+                LogView.ShowMsg("", DateTime.Now, Log.Severity.Notice, "test", "older message");
+                LogView.ShowMsg("", DateTime.Now, Log.Severity.Notice, "test", "newer message");
+                return w.Log.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).ToArray();
+            });
+            Assert.Equal(new[] { "newer message", "older message", "old row message" }, rows.Take(3));
+
             object view = MainWindow.Get<LogView>(w.Form, "m_logView");
             w.Ui(() => view.GetType().GetMethod("clear_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { null, EventArgs.Empty }));
             Assert.Empty(shown().Where(m => m.EndsWith(" message")));
@@ -285,13 +296,35 @@ namespace Tests
         public void TheLogFileIsCopiedAsideAndRestartedPast3MB()
         {
             string big = new string('x', 100000);
+            string log = Path.Combine(MainWindow.DataPath, "IPS OPC Server App.log");
+            // A log that can't be copied aside nor deleted, its folder locked, is emptied instead
+            // and logging goes on. The file is read once the window shows a later message, as
+            // messages reach the window and the file in turn.
+            Func<string, int> chattr = flag => { var p = Process.Start("chattr", flag + " " + MainWindow.DataPath); p.WaitForExit(); return p.ExitCode; };
+            Assert.Equal(0, chattr("+i"));
+            try
+            {
+                for (int i = 0; i < 30; i++)
+                    Log.Msg(Log.Severity.Notice, "test", big);
+                Log.Msg(Log.Severity.Notice, "test", "written while the folder is locked");
+                Log.Msg(Log.Severity.Notice, "test", "past the locked folder");
+                Assert.True(w.Logged("past the locked folder"));
+            }
+            finally
+            {
+                chattr("-i");
+            }
+            Assert.Contains("written while the folder is locked", File.ReadAllText(log));
+
             for (int i = 0; i < 30; i++)
                 Log.Msg(Log.Severity.Notice, "test", big);
             Log.Msg(Log.Severity.Notice, "test", "after the limit");
-            Assert.True(Wait.For(() => Directory.GetFiles(MainWindow.DataPath, "IPS OPC Server App-*.log").Length == 1));
-            string log = Path.Combine(MainWindow.DataPath, "IPS OPC Server App.log");
-            Assert.True(Wait.For(() => { try { return File.ReadAllText(log).Contains("after the limit"); } catch (IOException) { return false; } }));
-            Assert.Contains("Log file was truncated as the file size was > 3 MB", File.ReadAllText(log));
+            Log.Msg(Log.Severity.Notice, "test", "past the limit");
+            Assert.True(w.Logged("past the limit"));
+            Assert.Single(Directory.GetFiles(MainWindow.DataPath, "IPS OPC Server App-*.log"));
+            string text = File.ReadAllText(log);
+            Assert.Contains("after the limit", text);
+            Assert.Contains("Log file was truncated as the file size was > 3 MB", text);
             Assert.True(new FileInfo(log).Length < 10000);
         }
 

@@ -33,6 +33,7 @@ namespace Tests
             {
                 IciNode node = Client.Connect(IPAddress.Parse("127.0.0.12"));
                 Assert.True(Wait.For(() => raised(node, NodeState.Online)));
+                Assert.Equal(new[] { "eth1" }, node.Ports.Select(p => p.PortName));
                 Client.Disconnect(node);
                 Assert.True(Wait.For(() => raised(node, NodeState.Deleted)));
 

@@ -40,6 +40,8 @@ namespace Tests
                 LinearCurve curve = LinearCurve.GetLinearCurve(c.Node, "CURVE2");
                 curve.Offset.Value = 3.5;
                 Assert.True(Wait.For(() => 3.5.Equals(curve.Offset.Value)));
+                curve.Factor.Value = 4;
+                Assert.True(Wait.For(() => 4.0.Equals(curve.Factor.Value)));
                 Assert.Null(LinearCurve.GetLinearCurve(c.Node, "Curve9"));
             }
         }
@@ -102,8 +104,11 @@ namespace Tests
                     Calibration.OnProgress -= onProgress;
                 }
                 Calibration idle = c.Device("Valve1").Calibrations.Single();
-                Assert.Equal("last run: ok", idle.Report);
                 Assert.Equal(CalibrationState.Unknown, idle.State);
+                // Progress of a calibration whose report was never read: the report comes whole from the controller.
+                Assert.True(idle.Cancel());
+                Assert.True(Wait.For(() => idle.State == CalibrationState.Error));
+                Assert.Equal("last run: ok", idle.Report);
             }
         }
 

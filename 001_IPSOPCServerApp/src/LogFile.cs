@@ -1,8 +1,8 @@
 /*
  * Writes log lines to "IPS OPC Server App.log" in the application data folder; the static
  * constructor opens it once for appending. Before each write the file size is checked. Past
- * 3,000,000 bytes, the file is copied to a time-stamped name, deleted and reopened empty. Writes
- * lock on the writer and are flushed at once, and any failure is silently dropped.
+ * 3,000,000 bytes, the file is copied to a time-stamped name, deleted and reopened empty. The size
+ * check and the write share one lock and are flushed at once, and any failure is silently dropped.
  */
 using System;
 using System.IO;
@@ -16,6 +16,7 @@ namespace IPSOPCServerApp
     {
         static string _path;
         static StreamWriter _logFile;
+        static readonly object _lock = new object();
 
         static LogFile()
         {
@@ -43,16 +44,16 @@ namespace IPSOPCServerApp
         {
             try
             {
-                DeleteFileIfMaximumSizeReached();
-                if (_logFile != null)
+                lock (_lock)
                 {
-                    lock (_logFile)
+                    if (_logFile == null)
                     {
-                        // Stamped with the current local time in 12-hour form, not with the ts
-                        // argument.
-                        _logFile.WriteLine(DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff tt") + ": " + msg);
-                        _logFile.Flush();
+                        CreateFile();
                     }
+                    DeleteFileIfMaximumSizeReached();
+                    // Stamped with the message's own time (ts) in 12-hour form.
+                    _logFile.WriteLine(ts.ToString("MM/dd/yyyy hh:mm:ss.fff tt") + ": " + msg);
+                    _logFile.Flush();
                 }
             }
 
@@ -67,6 +68,9 @@ namespace IPSOPCServerApp
             if (_logFile != null && _logFile.BaseStream.Length > 3000000)  // 3MB
             {
                 _logFile.Close();
+                // A delete or reopen that throws leaves null, not the closed writer, so the next
+                // write opens the file again.
+                _logFile = null;
                 try
                 {
                     // Replacing '/' and ':' makes the current time usable in a file name, so a
@@ -82,8 +86,15 @@ namespace IPSOPCServerApp
                     // Ignore any exceptions
                 }
 
-                File.Delete(_path);
-                CreateFile();
+                try
+                {
+                    File.Delete(_path);
+                }
+                catch (Exception)
+                {
+                    // Still held open elsewhere: it is emptied when it is reopened below.
+                }
+                _logFile = new StreamWriter(_path, false);
 
                 // Written through AppendToLog again; the reopened file is nearly empty, so the
                 // size check passes and the call does not recurse further.

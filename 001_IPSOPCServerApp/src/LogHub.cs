@@ -66,7 +66,7 @@ namespace IPSOPCServerApp
                     LogView.ShowMsg(strNodePath, timestamp, severity, "IPS OPC Server", message);
                     // Exceptions from the node-path lookup or either sink are swallowed below, so
                     // a failing logger never reaches the event source.
-                    LogFile.ShowMsg(strNodePath, DateTime.Now, severity, "IPS OPC Server", message);
+                    LogFile.ShowMsg(strNodePath, timestamp, severity, "IPS OPC Server", message);
                 }
             }
             catch (Exception)

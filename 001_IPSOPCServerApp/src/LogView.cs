@@ -15,6 +15,7 @@ namespace IPSOPCServerApp
     public class LogView
     {
         private static ListView _view;
+        private ContextMenu m_menu;
 
         public LogView(ListView view)
         {
@@ -59,9 +60,9 @@ namespace IPSOPCServerApp
             {
                 if (!_view.IsDisposed)
                 {
-                    if (_view.IsHandleCreated)
+                    if (_view.IsHandleCreated && (int)logSeverity != (int)ABB.Robotics.Paint.Logging.Log.Severity.debug)
                     {
-                        // Nothing to do.
+                        AddLogItem(lv);
                     }
                 }
             }
@@ -69,10 +70,11 @@ namespace IPSOPCServerApp
 
         private static void AddLogItem(ListViewItem lv)
         {
-            // Bounds the list at about 5000 rows before the new row is inserted at the top.
+            // Bounds the list at about 5000 rows before the new row is inserted at the top, dropping
+            // the oldest rows from the bottom.
             while (_view.Items.Count > 5000)
             {
-                _view.Items.RemoveAt(0);
+                _view.Items.RemoveAt(_view.Items.Count - 1);
             }
 
             _view.Items.Insert(0, lv);
@@ -84,12 +86,16 @@ namespace IPSOPCServerApp
             if (e.Button == MouseButtons.Right)
             {
                 ListView view = _view; // hide global object
-                // A fresh menu is built on every right click and shown at the click point.
-                ContextMenu m = new ContextMenu();
-                System.EventHandler clear = new System.EventHandler(clear_Click);
-                MenuItem mi_clear = new MenuItem("Clear All", clear);
-                m.MenuItems.Add(mi_clear);
-                m.Show(view, e.Location);
+                // The menu is built on the first right click, kept for the later ones and shown at
+                // the click point.
+                if (m_menu == null)
+                {
+                    m_menu = new ContextMenu();
+                    System.EventHandler clear = new System.EventHandler(clear_Click);
+                    MenuItem mi_clear = new MenuItem("Clear All", clear);
+                    m_menu.MenuItems.Add(mi_clear);
+                }
+                m_menu.Show(view, e.Location);
             }
         }
 

@@ -182,8 +182,9 @@ namespace IPSOPCServerApp
             }
 
 
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Exception(ex);
             }
         }
 
@@ -306,10 +307,17 @@ namespace IPSOPCServerApp
                     conn.IPSAppName = GetIPSAppName(ips, connectionName);
                     conn.IPSAppVersion = GetIPSAppVersion(ips, connectionName);
                     conn.userevent = UserEvent.Added;
-                    m_ipsConfigConnectionlist.Add(connectionName, conn);
+                    lock (OPCServerApp.m_ipsConfigConnectionlist)
+                    {
+                        m_ipsConfigConnectionlist.Add(connectionName, conn);
+                    }
                     OPCServerApp.ConfigChanged = configSaved;
                     SaveControllersToConfigFile();
                     conn.userevent = OPCServerApp.UserEvent.Configured;
+                    lock (OPCServerApp.m_ipsConfigConnectionlist)
+                    {
+                        m_ipsConfigConnectionlist[connectionName] = conn;
+                    }
 
                 }
 
@@ -453,8 +461,9 @@ namespace IPSOPCServerApp
                 LogHub.Send(Log.Severity.Application, strApplicationName, "Communication settings saved.");
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Exception(ex);
             }
 
         }
@@ -727,7 +736,10 @@ namespace IPSOPCServerApp
                             else if (i.Value.userevent == OPCServerApp.UserEvent.Removed )
                             {
                                 XmlNode search = FindConnectionByName(nodeSection, i.Key);
-                                nodeSection.RemoveChild(search);
+                                if (search != null)
+                                {
+                                    nodeSection.RemoveChild(search);
+                                }
                                 mDoc.Save(m_ConfigFile);
                                 m_ipsConfigConnectionlist.Remove(i.Key);
 

@@ -111,8 +111,8 @@ namespace IPSOPCServerApp
                                                          -1,
                                                          IntPtr.Zero,
                                                          IntPtr.Zero,
-                                                         RpcAuthnLevel.None,
-                                                         RpcImpLevel.Anonymous,
+                                                         RpcAuthnLevel.Connect,
+                                                         RpcImpLevel.Identify,
                                                          IntPtr.Zero,
                                                          EoAuthnCap.None,
                                                          IntPtr.Zero);

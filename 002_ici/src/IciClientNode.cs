@@ -36,6 +36,7 @@ namespace ici
     private Queue<DistributeMsg> _distributeQueue = new Queue<DistributeMsg>();
     private AutoResetEvent _distributeEvent = new AutoResetEvent(false);
     private static volatile IciClientNode _myself;
+    private static volatile bool _constructed;
     private static readonly object _lock1 = new object();
     private bool _initialized;
     private Thread _iciDistributeThread;
@@ -52,12 +53,15 @@ namespace ici
     {
       get
       {
-        if (_myself == null)
+        // The constructor sets _myself first, for the calls it makes itself; other threads wait
+        // on the lock until it has finished.
+        if (_myself == null || !_constructed)
           lock (_lock1)
           {
             if (_myself == null)
             {
               _myself = new IciClientNode();
+              _constructed = true;
             }
           }
         return _myself;

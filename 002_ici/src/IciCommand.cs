@@ -150,7 +150,7 @@ namespace ici
 					// Only one '+' section is allowed, so a second array makes the whole format
 					// illegal. Example: typeof(minfo[]) normalizes to a one-element minfo array
 					// and gives "+wwwws".
-					if (cmd_fmt.Contains ("+"))
+					if (cmd_fmt == null || cmd_fmt.Contains ("+"))
 						cmd_fmt = null;
 					else
 					{
@@ -180,7 +180,7 @@ namespace ici
 
 		/// <summary>
 		/// Integers and bools are passed by value in the IntPtr word, while float, double and
-		/// string values are passed as the address of a buffer.
+		/// string values are passed as the address of a pinned buffer.
 		/// </summary>
 		private static unsafe string make_request (object[] cmd_args, out IntPtr[] args)
 		{
@@ -216,23 +216,15 @@ namespace ici
 						break;
 					case TypeCode.Single:
 						float[] data_s = { (float)cmd_arg };
-						fixed (float* data = &data_s[0])
-							args [N] = new IntPtr (data);
-						// The buffer replaces the argument in cmd_args, so it stays referenced
-						// until GC.KeepAlive in execute2.
-						cmd_args [N] = data_s;
+						args [N] = pin (data_s, cmd_args, N);
 						break;
 					case TypeCode.Double:
 						double[] data_d = { (double)cmd_arg };
-						fixed (double* data = &data_d[0])
-							args [N] = new IntPtr (data);
-						cmd_args [N] = data_d;
+						args [N] = pin (data_d, cmd_args, N);
 						break;
 					case TypeCode.String:
 						sbyte[] data_c = (sbyte[])(util.cstr)(string)cmd_arg;
-						fixed (sbyte* data = &data_c[0])
-							args [N] = new IntPtr (data);
-						cmd_args [N] = data_c;
+						args [N] = pin (data_c, cmd_args, N);
 						break;
 					default:
 						return null; // illegal cmd_arg!
@@ -240,6 +232,17 @@ namespace ici
 				}
 			}
 			return cmd_fmt;
+		}
+
+		/// <summary>
+		/// Pins the buffer so that it cannot move, and puts the handle in place of the argument in
+		/// cmd_args, where execute2 frees it once the native call has returned.
+		/// </summary>
+		private static IntPtr pin (Array data, object[] cmd_args, int N)
+		{
+			GCHandle handle = GCHandle.Alloc (data, GCHandleType.Pinned);
+			cmd_args [N] = handle;
+			return handle.AddrOfPinnedObject ();
 		}
 
 		private static unsafe int get_int32 (byte[] data, ref uint pos)
@@ -467,6 +470,8 @@ namespace ici
 		{
 			string cmd_fmt = make_request  (cmd_args, out IntPtr[] args);
 			string rsp_fmt = make_rspfmt (rsp_args);
+			if (cmd_fmt == null || rsp_fmt == null)
+				unpin (cmd_args);
 			if (cmd_fmt == null)
 				return "illegal request args";
 			if (rsp_fmt == null)
@@ -477,9 +482,9 @@ namespace ici
 			IntPtr rsp_ptr = get_ptr (rspbuf);
 			int rsp_len = rsp_ptr != IntPtr.Zero ? rspbuf.data.Length : 0;
 			IntPtr err = native.ici_execute ((byte[])host, cmd_code, (sbyte[])(util.cstr)cmd_fmt, args, (sbyte[])(util.cstr)rsp_fmt, rsp_ptr, ref rsp_len);
-			// Keeps the argument buffers and the response buffer referenced until the native call
-			// has returned.
-			GC.KeepAlive (cmd_args);
+			// The argument buffers stay pinned and the response buffer referenced until the native
+			// call has returned.
+			unpin (cmd_args);
 			GC.KeepAlive (rspbuf);
 			// A null native result string means success.
 			string err_str = (string)(util.cstr)err;
@@ -491,6 +496,14 @@ namespace ici
 			return err_str;
 		}
 
+		private static void unpin (object[] cmd_args)
+		{
+			if (cmd_args != null)
+				foreach (object arg in cmd_args)
+					if (arg is GCHandle)
+						((GCHandle)arg).Free ();
+		}
+
 		public static void misc_mcast_subscribe (int code, Type mcast, mcast_delegate callback)
 		{
 			// A subscription is checked with the same format builder. An unusable type or a null
@@ -500,10 +513,9 @@ namespace ici
 			{
 				mcast_receiver recv = new mcast_receiver (mcast, callback);
 				IntPtr cookie = util.cookie_marshal.MakePtr (recv);
-				// The shared buffer is pinned so that its address stays fixed for native writes
-				// across broadcasts.
-				GCHandle handle = GCHandle.Alloc (mcast_receiver.buffer.data, GCHandleType.Pinned);
-				IntPtr buf_ptr = handle.AddrOfPinnedObject ();
+				// The shared buffer is pinned once, on the first subscription, so that its address
+				// stays fixed for native writes across broadcasts.
+				IntPtr buf_ptr = get_ptr (mcast_receiver.buffer);
 				native.ici_misc_mcast_subscribe (code,
 					(sbyte[])(util.cstr)rsp_fmt, mcast_receiver.ici_misc_mcast_cb,
 					buf_ptr, mcast_receiver.buffer.data.Length, cookie);

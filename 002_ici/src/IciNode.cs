@@ -61,8 +61,12 @@ namespace ici
 		{
 			get
 			{
+				// A new node, or one whose cache was reset when it came online, reads its ports
+				// first.
+				if (_ports == null)
+					GetClientPorts(null);
 				lock (_portsLock)
-					return _ports.ToArray();
+					return _ports != null ? _ports.ToArray() : new IciPort[0];
 			}
 		}
 
@@ -283,7 +287,7 @@ namespace ici
 			lock (_mod_info)
 			{
 				if (_mod_info.Count == 0)
-					_mod_info = ModuleInfo.GetFrom(this);
+					_mod_info.AddRange(ModuleInfo.GetFrom(this));
 
 				module_info = _mod_info.ToArray();
 			}

@@ -249,7 +249,7 @@ namespace ici.ips
 
         public delegate void OnProgressDelegate(IciNode progress_node, config_info old_state);
 
-        private static OnProgressDelegate _OnProgress;
+        private static event OnProgressDelegate _OnProgress;
 
         private static config_info m_dummy_info = new config_info();
 

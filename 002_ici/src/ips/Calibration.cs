@@ -82,7 +82,11 @@ namespace ici.ips
 
             c._progress = d.percent_done;
 
-            c._report.Append(d.report_text);
+            // A report that was never read is left to be read whole from the controller.
+            if (c._report != null)
+            {
+                c._report.Append(d.report_text);
+            }
 
             if (OnProgress != null)
             {

@@ -82,14 +82,17 @@ namespace ici.ips
 
         private static Calibrator find_or_create(string cal_name)
         {
-            foreach (Calibrator cal in _calibrators)
+            lock (_calibrators)
             {
-                if (string.Compare(cal._cal_name, cal_name, true) == 0)
+                foreach (Calibrator cal in _calibrators)
                 {
-                    return cal;
+                    if (string.Compare(cal._cal_name, cal_name, true) == 0)
+                    {
+                        return cal;
+                    }
                 }
+                return new Calibrator(cal_name);
             }
-            return new Calibrator(cal_name);
         }
 
         internal static Calibrator find_or_create(IciNode node, UInt32 cal_id)

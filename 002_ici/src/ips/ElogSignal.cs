@@ -133,21 +133,25 @@ namespace ici.ips
 
 		private void updateElog(ElogMessage msg, Signal signal)
 		{
+			// The timer is held in a local, as a clear that runs in between sets the field to null.
+			System.Threading.Timer timer;
 			lock (this)
 			{
 				if (m_elog_timer == null)
 				{
 					m_elog_timer = new System.Threading.Timer(new System.Threading.TimerCallback(clearElog), null, Timeout.Infinite, Timeout.Infinite);
 				}
+				timer = m_elog_timer;
 			}
-			m_elog_timer.Change(Timeout.Infinite, Timeout.Infinite);
+			timer.Change(Timeout.Infinite, Timeout.Infinite);
 			lock (this)
 			{
 				m_severity = msg.Severity;
 				m_signal = signal;
 				InternalUpdate((double)msg.Code, msg.TimeStamp);
+				m_elog_timer = timer;
 			}
-			m_elog_timer.Change(5000, Timeout.Infinite);
+			timer.Change(5000, Timeout.Infinite);
 		}
 
 		private static bool _started = false;

@@ -42,7 +42,7 @@ namespace ici.ips
                 else
                 {
                     _maxChanged += value;
-                    _maxChanged(this.Max);
+                    value(this.Max);
                 }
             }
             remove
@@ -77,7 +77,7 @@ namespace ici.ips
                 else
                 {
                     _minChanged += value;
-                    _minChanged(this.Min);
+                    value(this.Min);
                 }
             }
             remove
@@ -112,7 +112,7 @@ namespace ici.ips
                 else
                 {
                     _flowChanged += value;
-                    _flowChanged(this.Flow);
+                    value(this.Flow);
                 }
             }
             remove
@@ -147,7 +147,7 @@ namespace ici.ips
                 else
                 {
                     _statusChanged += value;
-                    _statusChanged(this.Status);
+                    value(this.Status);
                 }
             }
             remove

@@ -48,6 +48,10 @@ namespace ici.ips
                 _deviceCreated = new System.Threading.ManualResetEvent(false);
 
                 this.InitDevice();
+                if (this.Device == null)
+                {
+                    throw new Exception(DEVICE_NAME + " device not found");
+                }
                 this.InitSignals();
 
                 this.PurgeSensor1 = new PurgeSensor(this, 1);
@@ -86,6 +90,8 @@ namespace ici.ips
                     System.Threading.Thread.Sleep(100);
                 }
 
+                // Subscribed before the list is read, so that a device created meanwhile is seen.
+                _ips.OnDeviceCreate += new OnDeviceCreateDelegate(_ips_OnDeviceCreate);
                 var devices = _ips.Devices;
                 if (devices != null && devices.Length > 0)
                 {
@@ -101,14 +107,16 @@ namespace ici.ips
 
                 if (this.Device == null)
                 {
-                    _ips.OnDeviceCreate += new OnDeviceCreateDelegate(_ips_OnDeviceCreate);
                     _deviceCreated.WaitOne(30000, false); // wait for device to be received
-                    _ips.OnDeviceCreate -= new OnDeviceCreateDelegate(_ips_OnDeviceCreate);
                 }
             }
             catch (Exception ex)
             {
                 Log.Exception(ex);
+            }
+            finally
+            {
+                _ips.OnDeviceCreate -= new OnDeviceCreateDelegate(_ips_OnDeviceCreate);
             }
         }
 
@@ -133,7 +141,7 @@ namespace ici.ips
                 else
                 {
                     _purgedChanged += value;
-                    _purgedChanged((bool)_sigPurged.Value);
+                    value((bool)_sigPurged.Value);
                 }
             }
             remove
@@ -159,7 +167,7 @@ namespace ici.ips
                 else
                 {
                     _purgeStateChanged += value;
-                    _purgeStateChanged((PurgeState)_sigPurgeState.Value);
+                    value((PurgeState)_sigPurgeState.Value);
                 }
             }
             remove
@@ -185,7 +193,7 @@ namespace ici.ips
                 else
                 {
                     _errorCodeChanged += value;
-                    _errorCodeChanged(this.ErrorCode);
+                    value(this.ErrorCode);
                 }
             }
             remove
@@ -210,7 +218,7 @@ namespace ici.ips
                 else
                 {
                     _cfgTimeChanged += value;
-                    _cfgTimeChanged(this.CfgTime);
+                    value(this.CfgTime);
                 }
             }
             remove
@@ -235,7 +243,7 @@ namespace ici.ips
                 else
                 {
                     _purgeTimerChanged += value;
-                    _purgeTimerChanged(this.PurgeTimer);
+                    value(this.PurgeTimer);
                 }
             }
             remove
@@ -260,7 +268,7 @@ namespace ici.ips
                 else
                 {
                     _dualSensorChanged += value;
-                    _dualSensorChanged(this.DualSensor);
+                    value(this.DualSensor);
                 }
             }
             remove

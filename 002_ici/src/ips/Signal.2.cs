@@ -180,7 +180,7 @@ namespace ici.ips
         internal void UpdateCurrentValue()
         {
             double value = Owner.ReadSignal(Index);
-            base.InternalUpdate(m_unit.Convert(value)); // unit conversion
+            base.InternalUpdate(value, DateTime.Now); // unit conversion, time stamp and subscribers
         }
     }
 }

@@ -202,7 +202,10 @@ namespace ici.ips
             }
             set
             {
-                Owner.SetLinearCurve(_index, value);
+                if (!Owner.SetLinearCurve(_index, value))
+                {
+                    throw new Exception("Signal could not be set");
+                }
             }
         }
 
@@ -396,7 +399,7 @@ namespace ici.ips
         {
             object[] request;
 
-            request = new object[] { (byte)1, Name, index, (Double)value };
+            request = new object[] { (byte)1, Name, index, Convert.ToDouble(value) };
             return (null == cmd.execute(_node, 261, request));
         }
 

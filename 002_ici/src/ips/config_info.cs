@@ -51,7 +51,8 @@ namespace ici.ips
 
 		public override int GetHashCode ()
 		{
-			return base.GetHashCode ();
+			return (load_complete, files_loaded, files_failed, items_total, curfile_linenumber,
+				curfile_itemcount, curfile_filename, curfile_waiting4).GetHashCode ();
 		}
 
 		public static config_info GetFrom (IciNode host)
