@@ -44,7 +44,7 @@ namespace ici.ips
 		};
 
 		internal ElogSignal(Device owner)
-			: base(owner, "Elog", IpsUnit._TypeCode.Int32, UInt32.MaxValue)
+			: base(owner, "Elog", TypeCode.Int32, UInt32.MaxValue)
 		{
 			subscribe_once();
 			clearElog(null);
@@ -166,7 +166,7 @@ namespace ici.ips
 
 		private static void ElogMessageHandler(IciNode node, ElogMessage msg)
 		{
-			if (msg.Unit == IpsUnit._TypeCode.String && msg.Arguments.Length == 1 && msg.Arguments[0] is string)
+			if (msg.Unit == (int)TypeCode.String && msg.Arguments.Length == 1 && msg.Arguments[0] is string)
 			{
 				string[] parts = ((string)msg.Arguments[0]).Split('/');
 				Device dev = IciClientNode.Instance.FindDevice(node, parts[0]);

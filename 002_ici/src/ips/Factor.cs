@@ -6,7 +6,7 @@ namespace ici.ips
 		private float m_value;
 
 		internal Factor(Filter owner, string name, float value)
-			: base(name, IpsUnit._TypeCode.Float)
+			: base(name, System.TypeCode.Single)
 		{
 			m_value = value;
 			Owner = owner;

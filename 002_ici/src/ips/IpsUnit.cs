@@ -45,16 +45,5 @@ namespace ici.ips
 		IpsUnit(TypeCode type, string text) { m_type = type; Text = text; }
 
 		public TypeCode UnitTypeCode { get { return m_type; } }
-
-		/// <summary>
-		/// The TypeCode a value converts to; String is the elog unit of a "device/signal" argument.
-		/// </summary>
-		public static class _TypeCode
-		{
-			public const TypeCode Float = TypeCode.Single;
-			public const TypeCode Double = TypeCode.Double;
-			public const TypeCode Int32 = TypeCode.Int32;
-			public const int String = (int)TypeCode.String;
-		}
 	}
 }

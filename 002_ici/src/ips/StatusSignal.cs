@@ -140,7 +140,7 @@ namespace ici.ips
 		}
 
 		internal StatusSignal(Device owner, uint initvalue)
-			: base(owner, "Status", IpsUnit._TypeCode.Double, 0)
+			: base(owner, "Status", TypeCode.Double, 0)
 		{
 			InternalUpdate(initvalue / 4096.0, DateTime.Now);
 		}
