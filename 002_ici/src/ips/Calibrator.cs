@@ -235,7 +235,7 @@ namespace ici.ips
 
                 error = cmd.execute(node, command, request, ref response);
 
-                if (error == "cmd not found")
+                if (error == cmd.cmd_not_found)
                 {
                     error = null;
                     response = null;

@@ -223,7 +223,7 @@ namespace ici.ips
 						try
 						{
 							int num = Int32.Parse(str_num);
-							Signal Value = dev.SignalByIndex(3);
+							Signal Value = dev.SignalByIndex((int)CmdObject.StdSignals.Value);
 							children.Add(new DeviceConnection("Output" + num, -num, Value));
 						}
 						catch (Exception)
@@ -555,7 +555,7 @@ namespace ici.ips
 					}
 					if (!ok)
 					{
-						Log.Msg((Log.Severity)2, FullName, "subscription fail, signal " + signal.Index + " ; handle = " + handle);
+						Log.Msg(Log.Severity.Error, FullName, "subscription fail, signal " + signal.Index + " ; handle = " + handle);
 					}
 				}
 				else

@@ -26,7 +26,7 @@ namespace ici.ips
             {
                 return Existing.True;
             }
-            else if (result == "false returned")
+            else if (result == cmd.false_return)
             {
                 return Existing.False;
             }
