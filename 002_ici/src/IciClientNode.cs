@@ -37,7 +37,7 @@ namespace ici
     private AutoResetEvent _distributeEvent = new AutoResetEvent(false);
     private static volatile IciClientNode _myself;
     private static volatile bool _constructed;
-    private static readonly object _lock1 = new object();
+    private static readonly object _instanceLock = new object();
     private bool _initialized;
     private Thread _iciDistributeThread;
 
@@ -56,7 +56,7 @@ namespace ici
         // The constructor sets _myself first, for the calls it makes itself; other threads wait
         // on the lock until it has finished.
         if (_myself == null || !_constructed)
-          lock (_lock1)
+          lock (_instanceLock)
           {
             if (_myself == null)
             {
@@ -190,13 +190,13 @@ namespace ici
         if (node == this) res = _devices.ToArray();
         else
         {
-          var l2 = new List<Device>();
+          var nodeDevices = new List<Device>();
           foreach (Device dev in _devices)
           {
             if (dev.HostNode.BelongsTo(node))
-              l2.Add(dev);
+              nodeDevices.Add(dev);
           }
-          res = l2.ToArray();
+          res = nodeDevices.ToArray();
         }
       }
       return res;

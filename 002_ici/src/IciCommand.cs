@@ -533,19 +533,19 @@ namespace ici
 		[EditorBrowsable (EditorBrowsableState.Never)]
 		public static void test ()
 		{
-			object response_arg = new object[] { (ushort)0,(ushort)0,(ushort)0,(ushort)0,"" };
-			execute (IciClientNode.Instance, 255, (byte)0, ref response_arg);
-			object response_arg_ = new object[] { new object[] { (ushort)0,(ushort)0,(ushort)0,(ushort)0,"" } };
-			execute (IciClientNode.Instance, 255, (byte)0, ref response_arg_);
-			object response_arg__ = new object[] { typeof (minfo) };
-			execute (IciClientNode.Instance, 255, (byte)0, ref response_arg__);
-			object response_arg___ = typeof (minfo[]);
-			execute (IciClientNode.Instance, 255, (byte)0, ref response_arg___);
-			object response_arg____ = typeof (int);
-			execute (IciClientNode.Instance, 255, (byte)0, ref response_arg____);
+			object flat_response = new object[] { (ushort)0,(ushort)0,(ushort)0,(ushort)0,"" };
+			execute (IciClientNode.Instance, 255, (byte)0, ref flat_response);
+			object nested_response = new object[] { new object[] { (ushort)0,(ushort)0,(ushort)0,(ushort)0,"" } };
+			execute (IciClientNode.Instance, 255, (byte)0, ref nested_response);
+			object struct_type_response = new object[] { typeof (minfo) };
+			execute (IciClientNode.Instance, 255, (byte)0, ref struct_type_response);
+			object struct_array_response = typeof (minfo[]);
+			execute (IciClientNode.Instance, 255, (byte)0, ref struct_array_response);
+			object scalar_response = typeof (int);
+			execute (IciClientNode.Instance, 255, (byte)0, ref scalar_response);
 
-			minfo rb0t; rb0t = new minfo (); execute (IciClientNode.Instance, 255, typeof (minfo));
-			execute (IciClientNode.Instance, 255, rb0t);
+			minfo request = new minfo (); execute (IciClientNode.Instance, 255, typeof (minfo));
+			execute (IciClientNode.Instance, 255, request);
 			execute (IciClientNode.Instance, 255, null);
 		}
 	}

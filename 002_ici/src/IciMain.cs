@@ -238,8 +238,8 @@ namespace ici
 				var entry = Assembly.GetEntryAssembly ().GetName ();
 				collection.Add (new ModuleInfo ((util.cstr)entry.Name, InfoCategory.Application, entry.Version));
 				// libici name & software version info
-				var asmbly = Assembly.GetExecutingAssembly ().GetName ();
-				collection.Add (new ModuleInfo ((util.cstr)asmbly.Name, InfoCategory.Library, asmbly.Version));
+				var library = Assembly.GetExecutingAssembly ().GetName ();
+				collection.Add (new ModuleInfo ((util.cstr)library.Name, InfoCategory.Library, library.Version));
 				// system os & version info
 				var os = Environment.OSVersion;
 				var name = os.Platform.ToString ();

@@ -465,10 +465,10 @@ namespace ici
 					n = IciClientNode.Instance.FindOrCreateNode(_path + entry.connection_id);
 					n.SetLocation(this, entry.host_portname, entry.server_address);
 
-					NodeState enode_state;
-					enode_state = entry.connected ? NodeState.Online : NodeState.Unavailable;
-					if (n.State != enode_state)
-						n.SetState(enode_state);
+					NodeState entry_state;
+					entry_state = entry.connected ? NodeState.Online : NodeState.Unavailable;
+					if (n.State != entry_state)
+						n.SetState(entry_state);
 				}
 			}
 		}

@@ -9,11 +9,11 @@ namespace ici
         static Queue<Action> work = new Queue<Action>();
         static bool _running = false;
 
-        public static void QueueUserWorkItem(Action acion)
+        public static void QueueUserWorkItem(Action action)
         {
             lock (work)
             {
-                work.Enqueue(acion);
+                work.Enqueue(action);
                 if (!_running)
                 {
                     _running = true;

@@ -51,12 +51,12 @@ namespace ici {
         }
         public static unsafe implicit operator NodePath(IntPtr ptr)
         {
-            byte* va_ptr = (byte*)ptr;
+            byte* path_ptr = (byte*)ptr;
             int len = 0;
-            while (*(va_ptr + len++) != 0) { }
+            while (*(path_ptr + len++) != 0) { }
             byte[] path = new byte[len];
             for (int i = 0; i < len; ++i)
-                path[i] = *(va_ptr + i);
+                path[i] = *(path_ptr + i);
             return path;
         }
         public static implicit operator NodePath(byte[] p)

@@ -171,12 +171,12 @@ namespace ici.ips
         private StringBuilder get_old_report()
         {
             object[] request = new object[] { (byte)5, this._cal_id, _device_name };
-            object x = typeof(string);
-            if (Calibrator.cmd_exec(_node, 262, request, ref x))
+            object response = typeof(string);
+            if (Calibrator.cmd_exec(_node, 262, request, ref response))
             {
-                if (x != null)
+                if (response != null)
                 {
-                    return new StringBuilder(x as string);
+                    return new StringBuilder(response as string);
                 }
             }
             return null;
@@ -188,35 +188,35 @@ namespace ici.ips
             CalibrationArgument[] ca = null;
 
             object[] request = new object[] { (byte)2, this._cal_id, _device_name };
-            object x = typeof(CalibrationArgument[]);
-            bool ok = Calibrator.cmd_exec(_node, 262, request, ref x);
+            object response = typeof(CalibrationArgument[]);
+            bool ok = Calibrator.cmd_exec(_node, 262, request, ref response);
             if (ok)
             {
-                ca = x as CalibrationArgument[];
+                ca = response as CalibrationArgument[];
             }
             return ca;
         }
 
         public bool Start(float[] arguments)
         {
-            object[] x = new object[] { (byte)3, this._cal_id, this._device_name };
+            object[] request = new object[] { (byte)3, this._cal_id, this._device_name };
             if (arguments != null)
             {
-                List<object> list = new List<object>(x);
+                List<object> list = new List<object>(request);
                 foreach (float fv in arguments)
                 {
                     float f = fv;
                     list.Add(f);
                 }
-                x = list.ToArray();
+                request = list.ToArray();
             }
-            return null == cmd.execute(_node, 262, x);
+            return null == cmd.execute(_node, 262, request);
         }
 
         public bool Cancel()
         {
-            object[] x = new object[] { (byte)4, this._device_name };
-            return null == cmd.execute(_node, 262, x);
+            object[] request = new object[] { (byte)4, this._device_name };
+            return null == cmd.execute(_node, 262, request);
         }
 
         private IciNode _node;

@@ -162,14 +162,14 @@ namespace ici.ips
             {
                 IList<cal_info> nl = null;
 
-                object x = typeof(cal_info[]);
+                object response = typeof(cal_info[]);
 
-                bool ok = cmd_exec(node, 262, (byte)0, ref x);
+                bool ok = cmd_exec(node, 262, (byte)0, ref response);
                 if (ok)
                 {
-                    if (x != null)
+                    if (response != null)
                     {
-                        nl = x as IList<cal_info>;
+                        nl = response as IList<cal_info>;
                     }
                     _map.Add(node, nl);
                 }
@@ -216,10 +216,10 @@ namespace ici.ips
             if (cal_id != 0)
             {
                 object[] request = new object[] { (byte)1, cal_id };
-                object xx = typeof(string[]);
-                if (cmd_exec(node, 262, request, ref xx))
+                object response = typeof(string[]);
+                if (cmd_exec(node, 262, request, ref response))
                 {
-                    foreach (string device_name in xx as string[])
+                    foreach (string device_name in response as string[])
                     {
                         list.Add(Calibration.find_or_create(node, cal_id, device_name));
                     }

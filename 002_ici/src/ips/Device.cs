@@ -34,7 +34,7 @@ namespace ici.ips
 
 		private List<Signal> _signals = new List<Signal>();
 		private List<Parameter> _params = new List<Parameter>();
-		private object _lock1 = new object();
+		private object _lock = new object();
 		
 		public Device()
 		{
@@ -156,7 +156,7 @@ namespace ici.ips
 		{
 			get
 			{
-				lock (_lock1)
+				lock (_lock)
 				{
 					if (_alarm_slots == null && ConfigStructureComplete)
 					{
@@ -177,7 +177,7 @@ namespace ici.ips
 		{
 			get
 			{
-				lock (_lock1)
+				lock (_lock)
 				{
 					if (_alarm_slots == null)
 					{
@@ -223,8 +223,8 @@ namespace ici.ips
 						try
 						{
 							int num = Int32.Parse(str_num);
-							Signal Value = dev.SignalByIndex((int)CmdObject.StdSignals.Value);
-							children.Add(new DeviceConnection("Output" + num, -num, Value));
+							Signal value = dev.SignalByIndex((int)CmdObject.StdSignals.Value);
+							children.Add(new DeviceConnection("Output" + num, -num, value));
 						}
 						catch (Exception)
 						{
@@ -254,8 +254,8 @@ namespace ici.ips
 			Signal selector = index == 0 ? SelectorDeviceNo() : null;
 			if (selector != null)
 			{
-				int No = (int)selector.Value;
-				index = -No;
+				int device_no = (int)selector.Value;
+				index = -device_no;
 			}
 			return child_by_index(Children, index);
 		}
@@ -298,7 +298,7 @@ namespace ici.ips
 		{
 			get
 			{
-				lock (_lock1)
+				lock (_lock)
 				{
 					build_device_connections();
 					return _parent;
@@ -310,7 +310,7 @@ namespace ici.ips
 		{
 			get
 			{
-				lock (_lock1)
+				lock (_lock)
 				{
 					build_device_connections();
 					return _children != null ? _children.ToArray() : null;
@@ -322,7 +322,7 @@ namespace ici.ips
 		{
 			get
 			{
-				lock (_lock1)
+				lock (_lock)
 				{
 					get_sigs_and_params();
 					return _signals.ToArray();
@@ -334,7 +334,7 @@ namespace ici.ips
 		{
 			get
 			{
-				lock (_lock1)
+				lock (_lock)
 				{
 					get_sigs_and_params();
 					return _params.ToArray();
@@ -381,7 +381,7 @@ namespace ici.ips
 
 		private void subscription_timer_cb(object state)
 		{
-			lock (_lock1)
+			lock (_lock)
 			{
 				if (RestartSubscription())
 				{
@@ -401,7 +401,7 @@ namespace ici.ips
 			 **/
 			if (_handle == 0)
 			{
-				lock (_lock1)
+				lock (_lock)
 				{
 					foreach (Signal s in _signals)
 					{
@@ -410,7 +410,7 @@ namespace ici.ips
 				}
 			}
 			// ok, now make sure that all the subscriptions are activated.
-			lock (_lock1)
+			lock (_lock)
 			{
 				foreach (Signal s in _signals)
 				{
@@ -426,7 +426,7 @@ namespace ici.ips
 
 		private void get_sigs_and_params()
 		{
-			/* IMPORTANT: _lock1 must be held when this method is caled.
+			/* IMPORTANT: _lock must be held when this method is caled.
 			 * If the lists are already created, we return. If not, we download the
 			 * list and create them.
 			 **/
@@ -567,7 +567,7 @@ namespace ici.ips
 
 		internal void drop_connection()
 		{
-			lock (_lock1)
+			lock (_lock)
 			{
 				_handle = 0;
 				_children = null;
@@ -582,7 +582,7 @@ namespace ici.ips
 
 		internal void RekickSubscription(bool start_soon)
 		{
-			lock (_lock1)
+			lock (_lock)
 			{
 				if (_subscription_timer == null)
 				{

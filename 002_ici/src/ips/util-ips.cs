@@ -109,13 +109,13 @@ namespace ici.ips {
         {
             // Start-off with an array element count.
             try {
-                long elecnt = (long)ptr;
+                long address = (long)ptr;
                 int element_size = Marshal.SizeOf(typeof(signal_data));
                 // Lock the list and add spooled content from dispatch.
                 lock (_changes) {
                     for (uint i = 0; i < element_count; i++) {
-                        _changes.Add((signal_data)Marshal.PtrToStructure((IntPtr)elecnt, typeof(signal_data)));
-                        elecnt += element_size; // memory address jump to next element instance.
+                        _changes.Add((signal_data)Marshal.PtrToStructure((IntPtr)address, typeof(signal_data)));
+                        address += element_size; // memory address jump to next element instance.
                     }
                 }
                 _change_event.Set();
