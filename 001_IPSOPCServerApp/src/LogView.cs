@@ -49,7 +49,7 @@ namespace IPSOPCServerApp
                 _view.BeginInvoke(new MethodInvoker(
                     () =>
                     {
-                        if ((int)logSeverity != (int)ABB.Robotics.Paint.Logging.Log.Severity.debug)
+                        if (logSeverity != Log.Severity.debug)
                         {
                             AddLogItem(lv);
                         }
@@ -60,7 +60,7 @@ namespace IPSOPCServerApp
             {
                 if (!_view.IsDisposed)
                 {
-                    if (_view.IsHandleCreated && (int)logSeverity != (int)ABB.Robotics.Paint.Logging.Log.Severity.debug)
+                    if (_view.IsHandleCreated && logSeverity != Log.Severity.debug)
                     {
                         AddLogItem(lv);
                     }
@@ -85,7 +85,6 @@ namespace IPSOPCServerApp
         {
             if (e.Button == MouseButtons.Right)
             {
-                ListView view = _view; // hide global object
                 // The menu is built on the first right click, kept for the later ones and shown at
                 // the click point.
                 if (m_menu == null)
@@ -95,7 +94,7 @@ namespace IPSOPCServerApp
                     MenuItem mi_clear = new MenuItem("Clear All", clear);
                     m_menu.MenuItems.Add(mi_clear);
                 }
-                m_menu.Show(view, e.Location);
+                m_menu.Show(_view, e.Location);
             }
         }
 

@@ -279,9 +279,8 @@ namespace ici
     {
       StateChanged(node, newState, oldState);
     }
-    private void CreateInitialDeviceList(object state)
+    private void CreateInitialDeviceList(IciNode node)
     {
-      IciNode node = state as IciNode;
       var lst = ip.DeviceList(node);
       foreach (ip.device_entry dev in lst)
         util_ips_OnDeviceCreated(node, dev.name, dev.fxdev, dev.status);

@@ -128,7 +128,7 @@ namespace ici
 		{
 			get
 			{
-				return path_from(this == IciClientNode.Instance ? null as IciNode : IciClientNode.Instance);
+				return path_from(this == IciClientNode.Instance ? null : IciClientNode.Instance);
 			}
 		}
 
@@ -364,13 +364,7 @@ namespace ici
 
 			// PORTS -- the nodes may have been updated
 			//
-			bool update = true;
-
-			if (update
-				|| nodes.Count > 0)
-			{
-				UpdateChildNodes();
-			}
+			UpdateChildNodes();
 
 			foreach (IciNode n in nodes)
 			{
@@ -465,8 +459,7 @@ namespace ici
 					n = IciClientNode.Instance.FindOrCreateNode(_path + entry.connection_id);
 					n.SetLocation(this, entry.host_portname, entry.server_address);
 
-					NodeState entry_state;
-					entry_state = entry.connected ? NodeState.Online : NodeState.Unavailable;
+					NodeState entry_state = entry.connected ? NodeState.Online : NodeState.Unavailable;
 					if (n.State != entry_state)
 						n.SetState(entry_state);
 				}

@@ -72,8 +72,7 @@ namespace ici
             public static implicit operator cstr(IntPtr cptr)
             {
                 unsafe {
-                    sbyte* cptrail = (sbyte*)cptr;
-                    return (cstr)(((IntPtr)cptrail == IntPtr.Zero) ? null : new string(cptrail));
+                    return cptr == IntPtr.Zero ? null : new string((sbyte*)cptr);
                 }
             }
             public static implicit operator sbyte[](cstr cstr)

@@ -156,8 +156,7 @@ namespace ici.ips
                 {
                     _report = get_old_report();
                 }
-                StringBuilder sb = _report;
-                return sb == null ? string.Empty : _report.ToString();
+                return _report == null ? string.Empty : _report.ToString();
             }
             set
             {
@@ -205,8 +204,7 @@ namespace ici.ips
                 List<object> list = new List<object>(request);
                 foreach (float fv in arguments)
                 {
-                    float f = fv;
-                    list.Add(f);
+                    list.Add(fv);
                 }
                 request = list.ToArray();
             }

@@ -231,9 +231,7 @@ namespace ici.ips
         {
             try
             {
-                string error;
-
-                error = cmd.execute(node, command, request, ref response);
+                string error = cmd.execute(node, command, request, ref response);
 
                 if (error == cmd.cmd_not_found)
                 {
@@ -241,7 +239,7 @@ namespace ici.ips
                     response = null;
                 }
 
-                return error == null ? true : false;
+                return error == null;
             }
             catch
             { }

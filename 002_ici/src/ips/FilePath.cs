@@ -11,13 +11,9 @@ namespace ici.ips
 
         public static string GetFrom(IciNode node, PathType type)
         {
-            string rc = null;
-            List<node_paths> m = m_path_list;
-
-            lock (m)
+            lock (m_path_list)
             {
-                node_paths paths;
-                paths = find_or_create(node);
+                node_paths paths = find_or_create(node);
                 if (paths.home_paths == null)
                 {
                     object response = typeof(home_path[]);
@@ -39,20 +35,15 @@ namespace ici.ips
                 }
             }
 
-            return rc;
+            return null;
         }
 
 
         public static string GetFrom(Device device)
         {
-            string rc = null;
-
-
             try
             {
-                List<node_paths> m = m_path_list;
-
-                lock (m)
+                lock (m_path_list)
                 {
                     if (BootWatch.WaitForConfigComplete(device))
                     {
@@ -86,15 +77,13 @@ namespace ici.ips
                 Log.Exception(e);
             }
 
-            return rc;
+            return null;
         }
 
 
         internal static void RemovePaths(IciNode node)
         {
-            List<node_paths> m = m_path_list;
-
-            lock (m)
+            lock (m_path_list)
             {
                 node_paths remove = find_existing(node);
 

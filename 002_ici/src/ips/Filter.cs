@@ -23,7 +23,7 @@ namespace ici.ips
 			internal static flt_spec[] getfrom(IciNode node)
 			{
 				object v = typeof(flt_spec[]);
-				string err = cmd.execute(node, (ushort)CmdObject.vici.FilterInfo, (object)(byte)0, ref v);
+				string err = cmd.execute(node, (ushort)CmdObject.vici.FilterInfo, (byte)0, ref v);
 				if (err != null)
 				{
 					return null;

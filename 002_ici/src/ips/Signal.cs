@@ -95,8 +95,7 @@ namespace ici.ips
         {
             if (changes.Count > 0)
             {
-                SignalChange change;
-                change = changes[changes.Count - 1];
+                SignalChange change = changes[changes.Count - 1];
                 base.InternalUpdate(change.Value, change.Timestamp);
             }
 

@@ -397,9 +397,7 @@ namespace ici.ips
 
         internal bool SetLinearCurve(int index, object value)
         {
-            object[] request;
-
-            request = new object[] { (byte)1, Name, index, Convert.ToDouble(value) };
+            object[] request = new object[] { (byte)1, Name, index, Convert.ToDouble(value) };
             return (null == cmd.execute(_node, 261, request));
         }
 
