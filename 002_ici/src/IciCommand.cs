@@ -182,7 +182,7 @@ namespace ici
 		/// Integers and bools are passed by value in the IntPtr word, while float, double and
 		/// string values are passed as the address of a pinned buffer.
 		/// </summary>
-		private static unsafe string make_request (object[] cmd_args, out IntPtr[] args)
+		private static string make_request (object[] cmd_args, out IntPtr[] args)
 		{
 			args = null;
 			string cmd_fmt = string.Empty;
