@@ -236,7 +236,7 @@ namespace ici
 
 		/// <summary>
 		/// Pins the buffer so that it cannot move, and puts the handle in place of the argument in
-		/// cmd_args, where execute2 frees it once the native call has returned.
+		/// cmd_args, where execute_native frees it once the native call has returned.
 		/// </summary>
 		private static IntPtr pin (Array data, object[] cmd_args, int N)
 		{
@@ -357,7 +357,7 @@ namespace ici
 		/// <summary>
 		/// A scalar becomes one argument. A struct becomes its field values, with null strings
 		/// turned into empty ones, and a struct with no fields gives null. An object[] is copied,
-		/// and any other type gives null, which execute1 reports as illegal.
+		/// and any other type gives null, which normalize_and_execute reports as illegal.
 		/// </summary>
 		private static object[] request_normalize (object cmd_arg)
 		{
@@ -435,13 +435,13 @@ namespace ici
 
 		public static string execute (IciNode host, int command_code, object request_arg, ref object response_arg)
 		{
-			string err = execute1 (host, command_code, request_arg, ref response_arg);
+			string err = normalize_and_execute (host, command_code, request_arg, ref response_arg);
 			if (err != null && err != false_return && err != cmd_not_found)
 				util.LogIciRes (err);
 			return err;
 		}
 
-		private static string execute1 (IciNode host, int command_code, object request_arg, ref object response_arg)
+		private static string normalize_and_execute (IciNode host, int command_code, object request_arg, ref object response_arg)
 		{
 			object[] request_args = null;
 			object response_args = null;
@@ -458,7 +458,7 @@ namespace ici
 				if (response_args == null)
 					return "illegal response arg : "+ response_arg.GetType ();
 			}
-			string err = execute2 (host, command_code, request_args, ref response_args);
+			string err = execute_native (host, command_code, request_args, ref response_args);
 			// response_arg is replaced only on success, so on error it still holds the caller's
 			// template.
 			if (err == null)
@@ -466,7 +466,7 @@ namespace ici
 			return err;
 		}
 
-		private static string execute2 (IciNode host, int cmd_code, object[] cmd_args, ref object rsp_args)
+		private static string execute_native (IciNode host, int cmd_code, object[] cmd_args, ref object rsp_args)
 		{
 			string cmd_fmt = make_request  (cmd_args, out IntPtr[] args);
 			string rsp_fmt = make_rspfmt (rsp_args);
