@@ -146,7 +146,7 @@ namespace ici
 				}
 				else if (type.IsArray)
 				{
-					Array _list = (Array)cmd_arg;
+					Array list = (Array)cmd_arg;
 					// Only one '+' section is allowed, so a second array makes the whole format
 					// illegal. Example: typeof(minfo[]) normalizes to a one-element minfo array
 					// and gives "+wwwws".
@@ -155,8 +155,8 @@ namespace ici
 					else
 					{
 						cmd_fmt += '+';
-						foreach (object _item in _list)
-							make_rspfmt (_item, ref cmd_fmt);
+						foreach (object item in list)
+							make_rspfmt (item, ref cmd_fmt);
 					}
 				}
 			}

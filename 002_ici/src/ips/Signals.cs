@@ -29,15 +29,15 @@ namespace ici.ips
 				_initialized = true;
 			}
 		}
-		static void curve_mcast_callback(IciNode node, object _mcast)
+		static void curve_mcast_callback(IciNode node, object mcast)
 		{
-			CurveMcast m = (CurveMcast)_mcast;
+			CurveMcast m = (CurveMcast)mcast;
 			XYCurve curve = lookup(node, ref m.path);
 			if (curve != null) { curve._data = m.data; FireCurveChanged(curve); }
 		}
-		static void point_mcast_callback(IciNode node, object _mcast)
+		static void point_mcast_callback(IciNode node, object mcast)
 		{
-			PointMcast m = (PointMcast)_mcast;
+			PointMcast m = (PointMcast)mcast;
 			XYCurve curve = lookup(node, ref m.path);
 			if (curve != null) { curve._data.Points = m.Points; FireCurveChanged(curve); }
 		}
