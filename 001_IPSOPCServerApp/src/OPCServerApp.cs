@@ -159,15 +159,15 @@ namespace IPSOPCServerApp
             try
             {
 
-                String m_ipsopcExePath = Path.Combine(configPath, "IPSOPC.exe");
+                String ipsopcExePath = Path.Combine(configPath, "IPSOPC.exe");
 
-                if (OPCServerFileAvailable(m_ipsopcExePath) && (OPCServerGetStatus() == OPCServerStatus.Stopped))
+                if (OPCServerFileAvailable(ipsopcExePath) && (OPCServerGetStatus() == OPCServerStatus.Stopped))
                 {
 
 
                     using (Process p = new Process()
                     {
-                        StartInfo = new ProcessStartInfo(m_ipsopcExePath)
+                        StartInfo = new ProcessStartInfo(ipsopcExePath)
                     })
                     {
 
